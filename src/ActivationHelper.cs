@@ -5,6 +5,7 @@ using Microsoft.Win32;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
+using Autodesk.AutoCAD.Runtime;
 
 namespace FundamentDims.Plugin
 {
@@ -19,6 +20,16 @@ namespace FundamentDims.Plugin
             + @"\Applications\FundamentDims";
 
         public static string GetHardwareID() => LicenseChecker.GetHardwareID();
+
+        /// <summary>
+        /// Opens the licence window: trial offer, trial status, expired trial, buying and entering
+        /// a code. The ribbon sends this command while the add-in is unlicensed.
+        /// </summary>
+        [CommandMethod("HF_FDIM_ACTIVATE")]
+        public static void ShowLicenseWindow()
+        {
+            new LicenseWindow().ShowDialog();
+        }
 
         /// <summary>
         /// True only when a stored key exists and ActivateByCode returns "ok". A missing key, an

@@ -1,4 +1,7 @@
 using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -57,5 +60,28 @@ namespace FundamentDims.Plugin.Tests
             Assert.Equal(token, lisp.GetRibbonToken(null));
             Assert.NotEqual(token, lisp.GetRibbonToken(null));
         }
+
+        [Fact]
+        public void TrialThatRunsOutIsNoticedAtTheNextMinutesCheck()
+        {
+            Assert.True(TrialManager.StartTrial());
+            new App().Initialize();
+            Document doc = NewDrawing();
+            File.Delete(CacheSlot);
+
+            LastTrialCheck(DateTime.UtcNow);
+            Application.RaiseIdle();
+            Assert.Contains("(setq *HF_FDIM_LIC* T)", Assert.Single(doc.Sent));
+
+            LastTrialCheck(DateTime.UtcNow.AddMinutes(-2));
+            Application.RaiseIdle();
+            Assert.Equal("(progn (setq *HF_FDIM_LIC* nil)(princ)) ", doc.Sent.Last());
+            Assert.False(LicenseChecker.IsValid);
+            Assert.Null(new LicenseMathCore().GetMathCoreKey(null));
+        }
+
+        /// <summary>Stands for the time of App's last trial check, so that a minute can pass at once.</summary>
+        private static void LastTrialCheck(DateTime utc) =>
+            typeof(App).GetField("_lastTrialCheck", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, utc);
     }
 }

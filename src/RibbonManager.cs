@@ -12,7 +12,6 @@ using Autodesk.AutoCAD.Geometry;
 using System.Runtime.InteropServices;
 using System.Windows.Controls.Primitives;
 using Autodesk.AutoCAD.DatabaseServices;
-using MdVec3d = Autodesk.AutoCAD.Geometry.Vec3d;
 
 namespace FundamentDims.Plugin
 {

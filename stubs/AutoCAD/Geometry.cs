@@ -1,4 +1,4 @@
-// Stand-in for AutoCAD's .NET API: points and vectors.
+// Stand-in for AutoCAD's .NET API: points.
 using System.Globalization;
 
 namespace Autodesk.AutoCAD.Geometry
@@ -11,7 +11,4 @@ namespace Autodesk.AutoCAD.Geometry
         public double Z { get; }
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0},{1},{2})", X, Y, Z);
     }
-
-    /// <summary>Only named by the plug-in, in a using alias.</summary>
-    public struct Vec3d { }
 }

@@ -64,56 +64,56 @@ namespace FundamentDims.Plugin
             if (_ru)
             {
                 tab.Panels.Add(Panel("FD_P1", "Оформление ИС",
-                    L("HF_FDIM_SETTINGS", "Параметры\nотклонений", "icon_settings", "Настройки исполнительной схемы. Параметры допусков, отображения стрелок, осей и построения разрезов."),
-                    L("HF_FDIM", "Простановка\nдо ближайшей", "icon_fdim", "Комплексное построение исполнительной схемы. Автоматический расчёт и отрисовка факта: размеры, отклонения, оси и разрез — точка съёмки ищется среди ВСЕХ точек чертежа (обычные + COGO) в радиусе допуска."),
-                    L("HF_FDIM_SELECTED", "Простановка\nдо выбранных", "icon_fdim", "То же построение, но точка съёмки для каждого угла ищется только СРЕДИ заранее выбранных вами точек (рамкой) — удобно, если в чертеже несколько кустов точек."),
-                    L("HF_FDIM_DEV_MANUAL", "Стрелки\nвручную", "icon_setelev", "Расчёт плановых отклонений. Выберите рамкой контур (линии, круги-анкеры), затем поочерёдно указывайте проектное и фактическое положение каждой точки."),
-                    L("HF_FDIM_DEV_AUTO", "Стрелки\nавто", "icon_setelev", "Быстрый расчёт отклонений. Построение стрелок для проекта и факта, выбранных совместно одной рамкой — ищется ближайшая точка среди выбранных по допуску."),
-                    L("HF_FDIM_FIX_TOL", "Исправить\nв допуск", "icon_settings", "Правит уже проставленные факт. размеры, у которых отклонение вышло за допуск — подгоняет в допуск в ту же сторону, без выбора"),
-                    L("HF_FDIM_FIX_HEIGHT", "Исправить\nвысоты", "icon_settings", "Правит высотные отклонения (стрелки), вышедшие за допуск. Выберите рамкой: с полилинией контура — доп. проверка перепада между углами, без неё — просто по допуску")));
+                    LargeButton("HF_FDIM_SETTINGS", "Параметры\nотклонений", "icon_settings", "Настройки исполнительной схемы. Параметры допусков, отображения стрелок, осей и построения разрезов."),
+                    LargeButton("HF_FDIM", "Простановка\nдо ближайшей", "icon_fdim", "Комплексное построение исполнительной схемы. Автоматический расчёт и отрисовка факта: размеры, отклонения, оси и разрез — точка съёмки ищется среди ВСЕХ точек чертежа (обычные + COGO) в радиусе допуска."),
+                    LargeButton("HF_FDIM_SELECTED", "Простановка\nдо выбранных", "icon_fdim", "То же построение, но точка съёмки для каждого угла ищется только СРЕДИ заранее выбранных вами точек (рамкой) — удобно, если в чертеже несколько кустов точек."),
+                    LargeButton("HF_FDIM_DEV_MANUAL", "Стрелки\nвручную", "icon_setelev", "Расчёт плановых отклонений. Выберите рамкой контур (линии, круги-анкеры), затем поочерёдно указывайте проектное и фактическое положение каждой точки."),
+                    LargeButton("HF_FDIM_DEV_AUTO", "Стрелки\nавто", "icon_setelev", "Быстрый расчёт отклонений. Построение стрелок для проекта и факта, выбранных совместно одной рамкой — ищется ближайшая точка среди выбранных по допуску."),
+                    LargeButton("HF_FDIM_FIX_TOL", "Исправить\nв допуск", "icon_settings", "Правит уже проставленные факт. размеры, у которых отклонение вышло за допуск — подгоняет в допуск в ту же сторону, без выбора"),
+                    LargeButton("HF_FDIM_FIX_HEIGHT", "Исправить\nвысоты", "icon_settings", "Правит высотные отклонения (стрелки), вышедшие за допуск. Выберите рамкой: с полилинией контура — доп. проверка перепада между углами, без неё — просто по допуску")));
 
                 tab.Panels.Add(Panel("FD_P2", "Отметки",
-                    L("HF_SETELEV", "Линии на\nотметку", "icon_setelev", "Поднятие на рельеф (Z). Присвоение объектам фактической отметки Z путём считывания ближайшего текста на чертеже.")));
+                    LargeButton("HF_SETELEV", "Линии на\nотметку", "icon_setelev", "Поднятие на рельеф (Z). Присвоение объектам фактической отметки Z путём считывания ближайшего текста на чертеже.")));
 
                 tab.Panels.Add(Panel("FD_P3", "Генерация факта",
-                    L("HMARK_SETTINGS", "Параметры\nразброса", "icon_settings", "Настройка случайных погрешностей. Задание пределов и шага смещения для генерации фактического положения."),
-                    L("HMARK_MODIFY", "Сгенерировать\n«факт»", "icon_fdim", "Имитация геодезической съёмки. Случайный сдвиг проектных объектов (или их копий) в пределах допусков.")));
+                    LargeButton("HMARK_SETTINGS", "Параметры\nразброса", "icon_settings", "Настройка случайных погрешностей. Задание пределов и шага смещения для генерации фактического положения."),
+                    LargeButton("HMARK_MODIFY", "Сгенерировать\n«факт»", "icon_fdim", "Имитация геодезической съёмки. Случайный сдвиг проектных объектов (или их копий) в пределах допусков.")));
 
                 tab.Panels.Add(Panel("FD_P4", "Координаты",
-                    L("pt-by-vertex", "Пикеты по\nвершинам", "icon_fdim", "Создание узлов по контуру. Расстановка точек в вершинах полилиний, очистка от дубликатов."),
-                    L("HF_FDIM_IMPORT_SVAYNIK", "Импорт\nкоординат", "icon_settings", "Загрузка точек из файла. Импорт съёмочных пикетов (N Y X H) с отрисовкой и подписью номеров."),
-                    L("HF_FDIM_EXPORT_SURVEY", "Экспорт\nкоординат", "icon_setelev", "Выгрузка точек в файл. Экспорт в текстовый формат (N Y X H), с фильтром по слою/цвету образца."),
-                    L("frto", "Замена\nпримитивов", "icon_fdim", "Замена объектов чертежа. Массовая замена на целевой блок с сохранением высотной отметки Z.")));
+                    LargeButton("pt-by-vertex", "Пикеты по\nвершинам", "icon_fdim", "Создание узлов по контуру. Расстановка точек в вершинах полилиний, очистка от дубликатов."),
+                    LargeButton("HF_FDIM_IMPORT_SVAYNIK", "Импорт\nкоординат", "icon_settings", "Загрузка точек из файла. Импорт съёмочных пикетов (N Y X H) с отрисовкой и подписью номеров."),
+                    LargeButton("HF_FDIM_EXPORT_SURVEY", "Экспорт\nкоординат", "icon_setelev", "Выгрузка точек в файл. Экспорт в текстовый формат (N Y X H), с фильтром по слою/цвету образца."),
+                    LargeButton("frto", "Замена\nпримитивов", "icon_fdim", "Замена объектов чертежа. Массовая замена на целевой блок с сохранением высотной отметки Z.")));
 
                 tab.Panels.Add(Panel("FD_P5", "Очистка",
-                    L("HF_FDIM_CLEAR", "Удалить\nвсё", "icon_fdim", "Стирает все размеры, отклонения, разрезы и отметки этой панели с чертежа")));
+                    LargeButton("HF_FDIM_CLEAR", "Удалить\nвсё", "icon_fdim", "Стирает все размеры, отклонения, разрезы и отметки этой панели с чертежа")));
             }
             else
             {
                 tab.Panels.Add(Panel("FD_P1", "Dimensions & Deviations",
-                    L("HF_FDIM_SETTINGS", "Settings", "icon_settings", "Dimension line offset, section height, elevation callouts, tolerances, arrow size — shared menu"),
-                    L("HF_FDIM", "Placement to\nnearest point", "icon_fdim", "Contour dims, section, levels, survey-point fact dims — survey point for each corner is searched among ALL drawing points (regular + COGO) within tolerance"),
-                    L("HF_FDIM_SELECTED", "Placement to\nselected points", "icon_fdim", "Same build, but the survey point for each corner is searched only among points you select first (window) — useful when the drawing has several clusters of points"),
-                    L("HF_FDIM_DEV_MANUAL", "Deviations\nmanual", "icon_setelev", "Deviation arrows: select contour lines — survey points are collected automatically from the whole drawing, wall direction is auto-detected"),
-                    L("HF_FDIM_DEV_AUTO", "Deviations\nauto", "icon_setelev", "Deviation arrows: window-select contour lines and survey points together — contour, direction and point matching are automatic"),
-                    L("HF_FDIM_FIX_TOL", "Fix into\ntolerance", "icon_settings", "Fixes already-placed fact dimensions whose deviation exceeds tolerance — clamps into tolerance keeping the same direction, no selection needed"),
-                    L("HF_FDIM_FIX_HEIGHT", "Fix height\ndeviations", "icon_settings", "Fixes height-deviation arrows whose value exceeds tolerance. Window-select: with the contour polyline included — also checks spread between corners; without it — clamps by tolerance only")));
+                    LargeButton("HF_FDIM_SETTINGS", "Settings", "icon_settings", "Dimension line offset, section height, elevation callouts, tolerances, arrow size — shared menu"),
+                    LargeButton("HF_FDIM", "Placement to\nnearest point", "icon_fdim", "Contour dims, section, levels, survey-point fact dims — survey point for each corner is searched among ALL drawing points (regular + COGO) within tolerance"),
+                    LargeButton("HF_FDIM_SELECTED", "Placement to\nselected points", "icon_fdim", "Same build, but the survey point for each corner is searched only among points you select first (window) — useful when the drawing has several clusters of points"),
+                    LargeButton("HF_FDIM_DEV_MANUAL", "Deviations\nmanual", "icon_setelev", "Deviation arrows: select contour lines — survey points are collected automatically from the whole drawing, wall direction is auto-detected"),
+                    LargeButton("HF_FDIM_DEV_AUTO", "Deviations\nauto", "icon_setelev", "Deviation arrows: window-select contour lines and survey points together — contour, direction and point matching are automatic"),
+                    LargeButton("HF_FDIM_FIX_TOL", "Fix into\ntolerance", "icon_settings", "Fixes already-placed fact dimensions whose deviation exceeds tolerance — clamps into tolerance keeping the same direction, no selection needed"),
+                    LargeButton("HF_FDIM_FIX_HEIGHT", "Fix height\ndeviations", "icon_settings", "Fixes height-deviation arrows whose value exceeds tolerance. Window-select: with the contour polyline included — also checks spread between corners; without it — clamps by tolerance only")));
 
                 tab.Panels.Add(Panel("FD_P2", "Elevations",
-                    L("HF_SETELEV", "Assign\nelevations", "icon_setelev", "Assign polyline elevation from nearest text. Select text and lines with a box.")));
+                    LargeButton("HF_SETELEV", "Assign\nelevations", "icon_setelev", "Assign polyline elevation from nearest text. Select text and lines with a box.")));
 
                 tab.Panels.Add(Panel("FD_P3", "Random Offset",
-                    L("HMARK_SETTINGS", "Tolerances", "icon_settings", "Random line/point offset parameters"),
-                    L("HMARK_MODIFY", "Random\noffset", "icon_fdim", "Randomly offsets selected objects (or their copies) within tolerance")));
+                    LargeButton("HMARK_SETTINGS", "Tolerances", "icon_settings", "Random line/point offset parameters"),
+                    LargeButton("HMARK_MODIFY", "Random\noffset", "icon_fdim", "Randomly offsets selected objects (or their copies) within tolerance")));
 
                 tab.Panels.Add(Panel("FD_P4", "Points",
-                    L("pt-by-vertex", "Points from\npolylines", "icon_fdim", "Places points at vertices of selected polylines/lines, removes duplicates and old points at those spots"),
-                    L("HF_FDIM_IMPORT_SVAYNIK", "Import from\nSVAYNIK", "icon_settings", "Import points from a SVAYNIK export file (N Y X H)"),
-                    L("HF_FDIM_EXPORT_SURVEY", "Export\npoints", "icon_setelev", "Export all drawing points to a file (SVAYNIK format)"),
-                    L("frto", "Replace\nprimitives", "icon_fdim", "Replaces selected objects with copies of a source object at the same points, keeping elevation (Z). Select target objects and Enter, then pick the source object.")));
+                    LargeButton("pt-by-vertex", "Points from\npolylines", "icon_fdim", "Places points at vertices of selected polylines/lines, removes duplicates and old points at those spots"),
+                    LargeButton("HF_FDIM_IMPORT_SVAYNIK", "Import from\nSVAYNIK", "icon_settings", "Import points from a SVAYNIK export file (N Y X H)"),
+                    LargeButton("HF_FDIM_EXPORT_SURVEY", "Export\npoints", "icon_setelev", "Export all drawing points to a file (SVAYNIK format)"),
+                    LargeButton("frto", "Replace\nprimitives", "icon_fdim", "Replaces selected objects with copies of a source object at the same points, keeping elevation (Z). Select target objects and Enter, then pick the source object.")));
 
                 tab.Panels.Add(Panel("FD_P5", "Clear",
-                    L("HF_FDIM_CLEAR", "Delete\nall", "icon_fdim", "Erases all dimensions, deviations, sections and marks created by this panel")));
+                    LargeButton("HF_FDIM_CLEAR", "Delete\nall", "icon_fdim", "Erases all dimensions, deviations, sections and marks created by this panel")));
             }
 
             ribbon.Tabs.Add(tab);
@@ -126,7 +126,7 @@ namespace FundamentDims.Plugin
             return new RibbonPanel { Source = src };
         }
 
-        private static RibbonButton L(string cmd, string label, string icon, string tip)
+        private static RibbonButton LargeButton(string cmd, string label, string icon, string tip)
         {
             var btn = new RibbonButton
             {
@@ -139,8 +139,8 @@ namespace FundamentDims.Plugin
                 Orientation = System.Windows.Controls.Orientation.Vertical,
                 CommandHandler = new RibbonCmdHandler(cmd)
             };
-            var small = Ico(icon + "_16.png", 16);
-            var large = Ico(icon + "_32.png", 32);
+            var small = LoadIcon(icon + "_16.png", 16);
+            var large = LoadIcon(icon + "_32.png", 32);
             // A missing or unreadable icon leaves the image unset. The button still shows its
             // text.
             if (small != null) btn.Image = small;
@@ -148,7 +148,7 @@ namespace FundamentDims.Plugin
             return btn;
         }
 
-        private static BitmapSource Ico(string file, int targetSize)
+        private static BitmapSource LoadIcon(string file, int targetSize)
         {
             try
             {

@@ -264,17 +264,17 @@ namespace FundamentDims.Plugin
             // Сборка Civil не обнаружена / любая ошибка → DIAG:-сигнал; чертёж не изменяется.
             try
             {
-                Assembly aeeccAsm = null;
+                Assembly aeccAsm = null;
                 // Only assemblies already loaded in this session are searched; nothing is loaded
                 // here.
                 foreach (Assembly a in AppDomain.CurrentDomain.GetAssemblies())
                 {
-                    if (a.GetName().Name == "AeccDbMgd") { aeeccAsm = a; break; }
+                    if (a.GetName().Name == "AeccDbMgd") { aeccAsm = a; break; }
                 }
-                if (aeeccAsm == null)
+                if (aeccAsm == null)
                     return CogoDiag("DIAG:Civil3D не обнаружен (AeccDbMgd не загружен в этом сеансе)");
 
-                Type cdType = aeeccAsm.GetType("Autodesk.Civil.ApplicationServices.CivilDocument");
+                Type cdType = aeccAsm.GetType("Autodesk.Civil.ApplicationServices.CivilDocument");
                 if (cdType == null)
                     return CogoDiag("DIAG:Civil3D: тип CivilDocument не найден");
 

@@ -18,10 +18,10 @@ namespace FundamentDims.Plugin
                 rng.GetBytes(nonce);
 
             byte[] ct  = Core(data, key32, nonce);
-            byte[] out_ = new byte[12 + ct.Length];
-            Buffer.BlockCopy(nonce, 0, out_, 0,  12);
-            Buffer.BlockCopy(ct,    0, out_, 12, ct.Length);
-            return out_;
+            byte[] result = new byte[12 + ct.Length];
+            Buffer.BlockCopy(nonce, 0, result, 0,  12);
+            Buffer.BlockCopy(ct,    0, result, 12, ct.Length);
+            return result;
         }
 
         public static byte[] Decrypt(byte[] blob, byte[] key32)
@@ -79,42 +79,42 @@ namespace FundamentDims.Plugin
             // Ten double rounds give 20 rounds: a column pass, then a diagonal pass.
             for (int i = 0; i < 10; i++)
             {
-                QR(ref w[0], ref w[4], ref w[ 8], ref w[12]);
-                QR(ref w[1], ref w[5], ref w[ 9], ref w[13]);
-                QR(ref w[2], ref w[6], ref w[10], ref w[14]);
-                QR(ref w[3], ref w[7], ref w[11], ref w[15]);
-                QR(ref w[0], ref w[5], ref w[10], ref w[15]);
-                QR(ref w[1], ref w[6], ref w[11], ref w[12]);
-                QR(ref w[2], ref w[7], ref w[ 8], ref w[13]);
-                QR(ref w[3], ref w[4], ref w[ 9], ref w[14]);
+                QuarterRound(ref w[0], ref w[4], ref w[ 8], ref w[12]);
+                QuarterRound(ref w[1], ref w[5], ref w[ 9], ref w[13]);
+                QuarterRound(ref w[2], ref w[6], ref w[10], ref w[14]);
+                QuarterRound(ref w[3], ref w[7], ref w[11], ref w[15]);
+                QuarterRound(ref w[0], ref w[5], ref w[10], ref w[15]);
+                QuarterRound(ref w[1], ref w[6], ref w[11], ref w[12]);
+                QuarterRound(ref w[2], ref w[7], ref w[ 8], ref w[13]);
+                QuarterRound(ref w[3], ref w[4], ref w[ 9], ref w[14]);
             }
 
-            var out_ = new byte[64];
+            var result = new byte[64];
             for (int i = 0; i < 16; i++)
             {
                 // The input state is added back with wrapping uint addition and written
                 // little-endian.
                 uint v = w[i] + s[i];
-                out_[i*4]   = (byte)v;
-                out_[i*4+1] = (byte)(v >> 8);
-                out_[i*4+2] = (byte)(v >> 16);
-                out_[i*4+3] = (byte)(v >> 24);
+                result[i*4]   = (byte)v;
+                result[i*4+1] = (byte)(v >> 8);
+                result[i*4+2] = (byte)(v >> 16);
+                result[i*4+3] = (byte)(v >> 24);
             }
-            return out_;
+            return result;
         }
 
-        private static void QR(ref uint a, ref uint b, ref uint c, ref uint d)
+        private static void QuarterRound(ref uint a, ref uint b, ref uint c, ref uint d)
         {
-            a+=b; d^=a; d=RL(d,16);
-            c+=d; b^=c; b=RL(b,12);
-            a+=b; d^=a; d=RL(d,8);
-            c+=d; b^=c; b=RL(b,7);
+            a+=b; d^=a; d=RotateLeft(d,16);
+            c+=d; b^=c; b=RotateLeft(b,12);
+            a+=b; d^=a; d=RotateLeft(d,8);
+            c+=d; b^=c; b=RotateLeft(b,7);
         }
 
         /// <summary>
         /// n must be in 1..31; the calls here use 16, 12, 8 and 7.
         /// </summary>
-        private static uint RL(uint x, int n) => (x<<n)|(x>>(32-n));
+        private static uint RotateLeft(uint x, int n) => (x<<n)|(x>>(32-n));
         /// <summary>
         /// Reads four bytes little-endian at offset o. The key needs at least 32 bytes and the
         /// nonce 12, or indexing throws.

@@ -98,8 +98,7 @@ namespace FundamentDims.Plugin
                     // The countdown is started only for a full license, so the null check is
                     // needed before stopping it.
                     if (_timer != null) _timer.Stop();
-                    var win = new ActivationWindow();
-                    win.ShowDialog();
+                    new ActivationWindow().ShowDialog();
                     // Status is re-read after the modal dialog returns, so the window stays open
                     // if activation was cancelled or rejected.
                     if (LicenseChecker.IsValid) Close();
@@ -231,8 +230,7 @@ namespace FundamentDims.Plugin
                 var actBtn = Btn("Ввести код");
                 actBtn.Click += (s, e) =>
                 {
-                    var win = new ActivationWindow();
-                    win.ShowDialog();
+                    new ActivationWindow().ShowDialog();
                     if (LicenseChecker.IsValid) Close();
                 };
                 var trialCancelBtn = Btn("Отмена");
@@ -268,16 +266,14 @@ namespace FundamentDims.Plugin
             buyBtn.Click += (s, e) =>
             {
                 OpenPayment();
-                var w = new ActivationWindow();
-                w.ShowDialog();
+                new ActivationWindow().ShowDialog();
                 Close();
             };
 
             var activateBtn = Btn("Ввести код");
             activateBtn.Click += (s, e) =>
             {
-                var win = new ActivationWindow();
-                win.ShowDialog();
+                new ActivationWindow().ShowDialog();
                 if (LicenseChecker.IsValid) Close();
             };
 
